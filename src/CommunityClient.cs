@@ -35,7 +35,7 @@ static async Task<T> Request<T>(CommunityConfig config,string route,object? body
  // The 30 MB cap is checked twice: once on the declared Content-Length, and again while copying,
  // because the header can be absent or understate the body. Reading chunk by chunk stops before
  // more than 30 MB is buffered.
- if(response.Content.Headers.ContentLength>30_000_000)throw new InvalidDataException("Réponse trop volumineuse.");await using var stream=await response.Content.ReadAsStreamAsync(token);using var memory=new MemoryStream();var buffer=new byte[81920];int read; while((read=await stream.ReadAsync(buffer,token))>0){if(memory.Length+read>30_000_000)throw new InvalidDataException("Réponse trop volumineuse.");memory.Write(buffer,0,read);}return JsonSerializer.Deserialize<T>(memory.ToArray(),Contract.Json)??throw new InvalidDataException("Réponse invalide.");}
+ if(response.Content.Headers.ContentLength>30_000_000)throw new InvalidDataException("Réponse trop volumineuse.");using var stream=await response.Content.ReadAsStreamAsync(token);using var memory=new MemoryStream();var buffer=new byte[81920];int read; while((read=await stream.ReadAsync(buffer,token))>0){if(memory.Length+read>30_000_000)throw new InvalidDataException("Réponse trop volumineuse.");memory.Write(buffer,0,read);}return JsonSerializer.Deserialize<T>(memory.ToArray(),Contract.Json)??throw new InvalidDataException("Réponse invalide.");}
 /// <summary>
 /// The public key is parsed before anything is saved, so a malformed key fails here. The status
 /// call confirms the key is accepted.

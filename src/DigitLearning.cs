@@ -397,8 +397,8 @@ namespace TrackPixel
                 token.ThrowIfCancellationRequested(); progress.Report($"Évaluation indépendante : {++done}/{holdout.Count}");
                 // Both models read the whole image with the same call, so accuracies are measured
                 // the same way.
-                string oldText = (await Recognition.ReadWithModel(sample.ImageFile, new Zone(0,0,1,1), Active())).text;
-                string newText = (await Recognition.ReadWithModel(sample.ImageFile, new Zone(0,0,1,1), candidate)).text;
+                string oldText = (await Recognition.ReadWithModel(sample.ImageFile, new Zone(0,0,1,1), Active())).value;
+                string newText = (await Recognition.ReadWithModel(sample.ImageFile, new Zone(0,0,1,1), candidate)).value;
                 if (oldText == sample.Number) oldCorrect++;
                 if (newText == sample.Number) newCorrect++;
             }

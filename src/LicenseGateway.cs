@@ -162,7 +162,7 @@ public static class SoftwareLicense
             throw new IOException("Tous les postes autorisés sont déjà activés. Demandez un transfert à Peldevik.");
         }
         if (!response.IsSuccessStatusCode) throw new IOException("Le serveur de licences est indisponible. Réessayez plus tard.");
-        await using Stream stream = await response.Content.ReadAsStreamAsync();
+        using Stream stream = await response.Content.ReadAsStreamAsync();
         using MemoryStream responseBuffer = new();
         byte[] chunk = new byte[4096];
         using CancellationTokenSource readTimeout = new(TimeSpan.FromSeconds(8));

@@ -67,7 +67,7 @@ public static class MovingReference
             using var inliers = new Mat();
             using var sourcePoints = Mat.FromArray(source);
             using var destinationPoints = Mat.FromArray(destination);
-            using var transform = Cv2.EstimateAffine2D(sourcePoints, destinationPoints, inliers, RobustEstimationAlgorithms.Ransac, 1.5, maxIters: 2000, confidence: .99, refineIters: 10);
+            using var transform = Cv2.EstimateAffine2D(sourcePoints, destinationPoints, inliers, RobustEstimationAlgorithms.RANSAC, 1.5, maxIters: 2000, confidence: .99, refineIters: 10);
             bool matches = false;
             // The affine fit is widened into a 3x3 matrix so the same validation can apply it as a
             // perspective transform.

@@ -70,14 +70,14 @@ public sealed class VideoFrames : IDisposable
             pitch = (width * 4 + 31) & ~31; int aligned = (height + 31) & ~31;
             // 31 extra bytes let the plane start on a 32-byte boundary inside the block. Only the
             // raw allocation is ever freed.
-            allocation = Marshal.AllocHGlobal(checked(pitch * aligned + 31)); plane = new((allocation.ToInt64() + 31) & ~31L);
+            allocation = Marshal.AllocHGlobal(checked(pitch * aligned + 31)); plane = (nint)(((long)allocation + 31) & ~31L);
             Marshal.Copy("RV32"u8.ToArray(), 0, chroma, 4); pitches = (uint)pitch; lines = (uint)aligned; return 1;
         } catch { Free(); return 0; } }
     private void Unlock(nint opaque, nint pictures, nint planes)
     { try {
         using var bgra = Mat.FromPixelData(height, width, MatType.CV_8UC4, plane, pitch);
         using var bgr = new Mat(); Cv2.CvtColor(bgra, bgr, ColorConversionCodes.BGRA2BGR);
-        Cv2.ImEncode(".jpg", bgr, out var jpeg, [new(ImwriteFlags.JpegQuality, 95)]);
+        Cv2.ImEncode(".jpg", bgr, out var jpeg, [new ImageEncodingParam(ImwriteFlags.JpegQuality, 95)]);
         // Indexes only increase, so index order matches capture order.
         Add(new VideoFrame(Interlocked.Increment(ref index), DateTimeOffset.Now, jpeg)); Error = null;
     } catch (Exception ex) { Error = "Image vidéo indisponible : " + ex.GetType().Name; } finally { pixelsGate.Release(); } }

@@ -1,13 +1,11 @@
 using OpenCvSharp;
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Runtime.InteropServices.Marshalling;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
-using Windows.System;
 
 namespace TrackPixel.Learning;
 

@@ -1,0 +1,95 @@
+// Stand-in for the Windows OCR API (Windows.Media.Ocr, Windows.Graphics.Imaging, Windows.Storage,
+// Windows.Storage.Streams, Windows.Foundation.Rect), which Mono does not have. Only the members
+// Recognition.cs calls are here; the recognition itself is handed to Debian's tesseract, whose tsv
+// output gives each word with its box.
+using System.Diagnostics;
+using System.Globalization;
+
+namespace Windows.Foundation
+{
+    public readonly record struct Rect(double X, double Y, double Width, double Height);
+}
+
+namespace Windows.Storage.Streams
+{
+    public interface IRandomAccessStream : IDisposable { string Path { get; } }
+}
+
+namespace Windows.Storage
+{
+    public enum FileAccessMode { Read, ReadWrite }
+
+    public sealed class StorageFile
+    {
+        readonly string path;
+        StorageFile(string path) => this.path = path;
+        public static Task<StorageFile> GetFileFromPathAsync(string path) =>
+            File.Exists(path) ? Task.FromResult(new StorageFile(path)) : Task.FromException<StorageFile>(new FileNotFoundException(path));
+        public Task<Streams.IRandomAccessStream> OpenAsync(FileAccessMode mode) => Task.FromResult<Streams.IRandomAccessStream>(new FileAccess(path));
+        sealed record FileAccess(string Path) : Streams.IRandomAccessStream { public void Dispose() { } }
+    }
+}
+
+namespace Windows.Graphics.Imaging
+{
+    public enum BitmapPixelFormat { Bgra8 = 87 }
+    public enum BitmapAlphaMode { Premultiplied, Straight, Ignore }
+
+    /// <summary>The decoded picture; the stand-in keeps the file it came from for tesseract.</summary>
+    public sealed class SoftwareBitmap(string path) : IDisposable
+    {
+        public string Path { get; } = path;
+        public void Dispose() { }
+    }
+
+    public sealed class BitmapDecoder
+    {
+        readonly string path;
+        BitmapDecoder(string path) => this.path = path;
+        public static Task<BitmapDecoder> CreateAsync(Storage.Streams.IRandomAccessStream stream) => Task.FromResult(new BitmapDecoder(stream.Path));
+        public Task<SoftwareBitmap> GetSoftwareBitmapAsync(BitmapPixelFormat format, BitmapAlphaMode alpha) => Task.FromResult(new SoftwareBitmap(path));
+    }
+}
+
+namespace Windows.Media.Ocr
+{
+    public sealed record OcrWord(string Text, Foundation.Rect BoundingRect);
+    public sealed record OcrLine(IReadOnlyList<OcrWord> Words);
+    public sealed record OcrResult(IReadOnlyList<OcrLine> Lines);
+
+    public sealed class OcrEngine
+    {
+        /// <summary>Null when tesseract is not installed, as Windows answers without an OCR language.</summary>
+        public static OcrEngine? TryCreateFromUserProfileLanguages()
+        {
+            try { return Run("--version", out _) ? new OcrEngine() : null; }
+            catch (System.ComponentModel.Win32Exception) { return null; }
+        }
+
+        public Task<OcrResult> RecognizeAsync(Graphics.Imaging.SoftwareBitmap bitmap) => Task.Run(() =>
+        {
+            if (!Run($"\"{bitmap.Path}\" stdout --psm 11 tsv", out var tsv)) throw new InvalidOperationException("tesseract failed");
+            // tsv columns: level page block par line word left top width height conf text; words are level 5.
+            var lines = new List<OcrLine>();
+            foreach (var group in tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
+                         .Where(c => c.Length >= 12 && c[0] == "5" && c[11].Trim().Length > 0)
+                         .GroupBy(c => (c[2], c[3], c[4])))
+                lines.Add(new OcrLine(group.Select(c => new OcrWord(c[11].Trim(), new Foundation.Rect(
+                    N(c[6]), N(c[7]), N(c[8]), N(c[9])))).ToList()));
+            return new OcrResult(lines);
+        });
+
+        static double N(string s) => double.Parse(s, CultureInfo.InvariantCulture);
+
+        static bool Run(string arguments, out string output)
+        {
+            using var process = Process.Start(new ProcessStartInfo("tesseract", arguments)
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true })!;
+            var error = process.StandardError.ReadToEndAsync();
+            output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            _ = error.Result;
+            return process.ExitCode == 0;
+        }
+    }
+}
