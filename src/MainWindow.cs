@@ -49,10 +49,11 @@ public sealed class MainWindow : LocalizedForm
         var delete = new Button { Text = "Supprimer le passage", AutoSize = true };
         review.Controls.AddRange(new Control[] { new Label { Text = "Image", AutoSize = true, Margin = new Padding(3, 8, 3, 3) }, frames, new Label { Text = "Numéro", AutoSize = true, Margin = new Padding(3, 8, 3, 3) }, number, validate, reread, delete, details });
         review.SetFlowBreak(delete, true);
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 380 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
         split.Panel1.Controls.Add(list); split.Panel1.Controls.Add(live);
         split.Panel2.Controls.Add(photo); split.Panel2.Controls.Add(review);
         Controls.Add(split); Controls.Add(status); Controls.Add(menu); MainMenuStrip = menu;
+        Load += (_, _) => split.SplitterDistance = 380;
         list.Format += (_, e) => { if (e.ListItem is Passage p) e.Value = $"{(p.DetectedAt ?? p.Time).ToLocalTime():HH:mm:ss} • {L.T(p.Number)} • {L.T(p.Recognition)}"; };
         list.SelectedIndexChanged += (_, _) => ShowSelected();
         frames.Format += (_, e) => e.Value = e.ListItem is SequenceFrame f ? L.T($"Image {f.Index}") : L.T("Photo du passage");
