@@ -24,7 +24,7 @@ public sealed class MainWindow : LocalizedForm
     readonly AutomaticLearning learning = new();
     Settings settings;
     string password = "", licence = "", camera = "Caméra déconnectée";
-    LibVLC? vlc; MediaPlayer? player; VideoFrames? video;
+    LibVLC? vlc; Media? media; MediaPlayer? player; internal VideoFrames? video;
     byte[]? previous; long lastFrame = -1; bool observing;
 
     public MainWindow(string[] args, Action<double, string>? report)
@@ -38,11 +38,11 @@ public sealed class MainWindow : LocalizedForm
         report?.Invoke(60, "Préparation de l’interface");
         Text = "TrackPixel V2 — Vision & chronométrage"; Size = new(1280, 800); MinimumSize = new(900, 600); StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 10);
         var menu = new MenuStrip();
-        menu.Items.Add(Menu("Caméra", ("Caméras enregistrées…", OpenProfiles), ("Paramètres caméra…", OpenSettings), ("Connecter la caméra", Connect), ("Déconnecter la caméra", Disconnect)));
-        menu.Items.Add(Menu("Apprentissage IA", ("Ouvrir Apprentissage IA…", OpenLearning)));
-        menu.Items.Add(Menu("Licence", ("Licence…", OpenLicence)));
-        menu.Items.Add(Menu("Langue", ("Français", () => ChooseLanguage("fr")), ("Türkçe", () => ChooseLanguage("tr"))));
-        menu.Items.Add(Menu("Aide", ("Rechercher une mise à jour…", CheckUpdates)));
+        menu.Items.Add(Submenu("Caméra", ("Caméras enregistrées…", OpenProfiles), ("Paramètres caméra…", OpenSettings), ("Connecter la caméra", Connect), ("Déconnecter la caméra", Disconnect)));
+        menu.Items.Add(Submenu("Apprentissage IA", ("Ouvrir Apprentissage IA…", OpenLearning)));
+        menu.Items.Add(Submenu("Licence", ("Licence…", OpenLicence)));
+        menu.Items.Add(Submenu("Langue", ("Français", () => ChooseLanguage("fr")), ("Türkçe", () => ChooseLanguage("tr"))));
+        menu.Items.Add(Submenu("Aide", ("Rechercher une mise à jour…", CheckUpdates)));
         var review = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 92, Padding = new Padding(6) };
         var validate = new Button { Text = "Valider le numéro", AutoSize = true };
         var reread = new Button { Text = "Relire", AutoSize = true };
@@ -63,7 +63,7 @@ public sealed class MainWindow : LocalizedForm
         delete.Click += (_, _) => DeleteSelected();
         frameTimer.Tick += async (_, _) => { if (video?.Latest is { } frame) await Observe(frame); };
         learningTimer.Tick += async (_, _) => { await learning.Tick(() => video is null); ShowStatus(); };
-        FormClosed += (_, _) => { Disconnect(); learningTimer.Dispose(); frameTimer.Dispose(); learning.Dispose(); vlc?.Dispose(); };
+        Disposed += (_, _) => { Disconnect(); learningTimer.Dispose(); frameTimer.Dispose(); learning.Dispose(); vlc?.Dispose(); };
         report?.Invoke(85, "Vérification de la licence");
         SoftwareLicense.IsValid(out licence);
         RefreshList();
@@ -76,7 +76,7 @@ public sealed class MainWindow : LocalizedForm
         report?.Invoke(100, "Prêt");
     }
 
-    ToolStripMenuItem Menu(string title, params (string Text, Action Click)[] items)
+    ToolStripMenuItem Submenu(string title, params (string Text, Action Click)[] items)
     {
         var menu = new ToolStripMenuItem(L.T(title));
         foreach (var (text, click) in items) menu.DropDownItems.Add(L.T(text), null, (_, _) => click());
@@ -215,8 +215,8 @@ public sealed class MainWindow : LocalizedForm
     internal void ConnectCamera()
     {
         var source = Data.Source(settings.Address, settings.Kind, settings.User, password);
-        if (vlc is null) { Core.Initialize(); vlc = new LibVLC("--no-audio"); }
-        using var media = new Media(vlc, new Uri(source));
+        if (vlc is null) { Core.Initialize(); vlc = new LibVLC("--no-audio", "--no-xlib", "--avcodec-hw=none"); }
+        media = new Media(vlc, new Uri(source));
         player = new MediaPlayer(media);
         Attach(new VideoFrames(player));
         player.Play();
@@ -233,9 +233,10 @@ public sealed class MainWindow : LocalizedForm
     void Disconnect()
     {
         frameTimer.Stop();
-        player?.Stop(); player?.Dispose(); player = null;
+        player?.Stop(); player?.Dispose(); player = null; media?.Dispose(); media = null;
         video?.Dispose(); video = null; previous = null;
-        Replace(live, null); camera = "Caméra déconnectée"; ShowStatus();
+        camera = "Caméra déconnectée";
+        if (!IsDisposed) { Replace(live, null); ShowStatus(); }
     }
 
     /// <summary>
@@ -255,13 +256,13 @@ public sealed class MainWindow : LocalizedForm
             Replace(live, Picture(frame.Jpeg));
             bool capture = gate.Observe(percent, frame.Time, settings.Threshold, settings.MinimumSeconds, settings.OnePerMotion, settings.QuietSeconds);
             ShowStatus();
-            return capture ? await Capture(frame) : null;
+            return capture ? await Record(frame) : null;
         }
         catch (IOException ex) { camera = ex.Message; ShowStatus(); return null; }
         finally { observing = false; }
     }
 
-    async Task<Passage> Capture(VideoFrame frame)
+    async Task<Passage> Record(VideoFrame frame)
     {
         string id = Guid.NewGuid().ToString("N"), file = Path.Combine(Data.Photos, id + ".jpg");
         CaptureStorage.EnsureSpace(Data.Photos);
@@ -281,7 +282,7 @@ public sealed class MainWindow : LocalizedForm
         try
         {
             await PassageSequence.Capture(id, video, frame, settings.FramesBefore, settings.FramesAfter, settings.AutoValidate);
-            await AutoValidate(id);
+            await ValidateSequence(id);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { camera = ex.Message; ShowStatus(); }
     }
@@ -290,7 +291,7 @@ public sealed class MainWindow : LocalizedForm
     /// Reads each frame of a sequence whose manifest asks for it; a number agreed on by the
     /// frames is validated with the first frame that gave it.
     /// </summary>
-    internal async Task<Passage?> AutoValidate(string id)
+    internal async Task<Passage?> ValidateSequence(string id)
     {
         if (PassageSequence.Load(id) is not { AutoValidate: true } manifest || passages.FirstOrDefault(x => x.Id == id) is not { } passage) return null;
         var consensus = new FrameConsensus();

@@ -1,9 +1,11 @@
 // Stand-ins for .NET APIs that .NET Framework 4.8 under Mono lacks and Polyfill does not supply:
 // Application.SetHighDpiMode, TextBox.PlaceholderText, float/double.IsFinite, RSA.ImportFromPem,
 // HttpRequestException.StatusCode, DSASignatureFormat and an ECDsa that really verifies P-256
-// signatures through BouncyCastle (Mono's ECDsa.Create throws NotImplementedException).
+// signatures through BouncyCastle (Mono's ECDsa.Create throws NotImplementedException), and the
+// loading of OpenCV's native library beside Mono's libgdiplus.
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -80,6 +82,25 @@ namespace TrackPixel
             var body = Regex.Match(pem, "-----BEGIN [A-Z ]+-----(.*?)-----END [A-Z ]+-----", RegexOptions.Singleline);
             if (!body.Success) throw new CryptographicException("PEM invalide.");
             return Convert.FromBase64String(Regex.Replace(body.Groups[1].Value, @"\s", ""));
+        }
+    }
+
+    /// <summary>
+    /// libOpenCvSharpExtern carries its own libjpeg and libpng; under Mono their symbols meet the
+    /// system copies that libgdiplus already loaded, and OpenCV's JPEG encoding then crashes.
+    /// Loading it after libgdiplus with RTLD_DEEPBIND keeps each library on its own copy.
+    /// </summary>
+    static class NativeLibraries
+    {
+        [DllImport("libdl.so.2")] static extern IntPtr dlopen(string file, int mode);
+
+        [ModuleInitializer]
+        internal static void Load()
+        {
+            string path = Path.Combine(AppContext.BaseDirectory, "libOpenCvSharpExtern.so");
+            if (Type.GetType("Mono.Runtime") is null || Environment.OSVersion.Platform != PlatformID.Unix || !File.Exists(path)) return;
+            new Bitmap(1, 1).Dispose();
+            dlopen(path, 2 | 8); // RTLD_NOW | RTLD_DEEPBIND
         }
     }
 

@@ -66,9 +66,19 @@ namespace Windows.Media.Ocr
             catch (System.ComponentModel.Win32Exception) { return null; }
         }
 
+        /// <summary>
+        /// Sparse-text reading; when tesseract's global threshold finds no word (light padding
+        /// around a dark photo defeats it), the picture is read again with adaptive thresholding.
+        /// </summary>
         public Task<OcrResult> RecognizeAsync(Graphics.Imaging.SoftwareBitmap bitmap) => Task.Run(() =>
         {
-            if (!Run($"\"{bitmap.Path}\" stdout --psm 11 tsv", out var tsv)) throw new InvalidOperationException("tesseract failed");
+            var result = Recognize(bitmap.Path, "");
+            return result.Lines.Count > 0 ? result : Recognize(bitmap.Path, " -c thresholding_method=1");
+        });
+
+        static OcrResult Recognize(string path, string options)
+        {
+            if (!Run($"\"{path}\" stdout --psm 11{options} tsv", out var tsv)) throw new InvalidOperationException("tesseract failed");
             // tsv columns: level page block par line word left top width height conf text; words are level 5.
             var lines = new List<OcrLine>();
             foreach (var group in tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
@@ -77,7 +87,7 @@ namespace Windows.Media.Ocr
                 lines.Add(new OcrLine(group.Select(c => new OcrWord(c[11].Trim(), new Foundation.Rect(
                     N(c[6]), N(c[7]), N(c[8]), N(c[9])))).ToList()));
             return new OcrResult(lines);
-        });
+        }
 
         static double N(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 

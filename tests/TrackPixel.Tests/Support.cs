@@ -9,7 +9,13 @@ public sealed class TemporaryData : IDisposable
 {
     readonly string previous = Data.Root;
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "trackpixel-tests", Guid.NewGuid().ToString("N"));
-    public TemporaryData() { Data.Root = Root; Data.Init(); }
+    public TemporaryData()
+    {
+        // Windows Forms would put its own context on the test thread with the first window, and
+        // awaits would then wait for a message loop that tests do not run.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        Data.Root = Root; Data.Init();
+    }
     public void Dispose() { Data.Root = previous; try { Directory.Delete(Root, true); } catch (IOException) { } }
 
     /// <summary>A photo with a number drawn large, white on a dark background.</summary>
