@@ -18,6 +18,9 @@ public sealed class TemporaryData : IDisposable
     }
     public void Dispose() { Data.Root = previous; try { Directory.Delete(Root, true); } catch (IOException) { } }
 
+    /// <summary>The Peldevik server stand-in started by stubs/peldevik.sh with its default keys.</summary>
+    public const string Endpoint = "https://peldevik.example/trackpixel-v2/api/index.php", AdminKey = "admin-test-key", ClientKey = "client-test-key", Updates = "/tmp/peldevik/updates";
+
     /// <summary>A photo with a number drawn large, white on a dark background.</summary>
     public static Bitmap Plate(string number, int width = 800, int height = 450, int shift = 0)
     {
