@@ -97,7 +97,8 @@ namespace TrackPixel
         [ModuleInitializer]
         internal static void Load()
         {
-            string path = Path.Combine(AppContext.BaseDirectory, "libOpenCvSharpExtern.so");
+            // AppContext.BaseDirectory is not set yet while the program's module starts.
+            string path = Path.Combine(Path.GetDirectoryName(typeof(NativeLibraries).Assembly.Location)!, "libOpenCvSharpExtern.so");
             if (Type.GetType("Mono.Runtime") is null || Environment.OSVersion.Platform != PlatformID.Unix || !File.Exists(path)) return;
             new Bitmap(1, 1).Dispose();
             dlopen(path, 2 | 8); // RTLD_NOW | RTLD_DEEPBIND
