@@ -1,0 +1,42 @@
+using System.Text.RegularExpressions;
+using TrackPixel;
+
+namespace TrackPixel.Tests;
+
+public class TurkishTests
+{
+    /// <summary>French words and letters that Turkish text never holds.</summary>
+    static readonly Regex French = new(@"[éèêàùœ]|\b(le|la|les|des|du|une|et|pour|avec|sans|aux|est|sur)\b", RegexOptions.IgnoreCase);
+
+    static IEnumerable<string> Visible(Form form)
+    {
+        form.Show(); Application.DoEvents();
+        var texts = LocalizationTests.Texts(form).ToList();
+        if (form.MainMenuStrip is { } menu)
+            foreach (ToolStripMenuItem item in menu.Items) { texts.Add(item.Text); texts.AddRange(item.DropDownItems.Cast<ToolStripItem>().Select(x => x.Text)); }
+        form.Hide();
+        return texts;
+    }
+
+    [Fact]
+    public void EveryWindowShowsNoFrenchTextInTurkish()
+    {
+        using var data = new TemporaryData();
+        using var photo = TemporaryData.Plate("242");
+        string path = data.Save(photo, "photo.png");
+        L.Initialize(["--language=tr"]);
+        try
+        {
+            var forms = new Form[]
+            {
+                new MainWindow(["--localization-test"], null), new CameraSettings(photo, new Zone(), 12, 3, true, null),
+                new LearningWindow(() => null, () => true), new SoftwareLicenseWindow(),
+                new CameraProfilesWindow(new Settings("cam.local", "Axis (adresse IP)", "", 12, 3, null, true, true, 3, null, 0, 0, true, 8, 8, true), ""),
+                new LabelCropWindow(path, "", new Zone(), true), new SplashScreen(new SplashProgress()),
+            };
+            var left = forms.SelectMany(f => { using (f) return Visible(f); }).Where(t => French.IsMatch(t)).ToList();
+            Assert.Empty(left);
+        }
+        finally { L.Initialize(["--language=fr"]); }
+    }
+}
