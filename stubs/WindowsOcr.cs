@@ -67,26 +67,32 @@ namespace Windows.Media.Ocr
         }
 
         /// <summary>
-        /// Sparse-text reading; when tesseract's global threshold finds no word (light padding
-        /// around a dark photo defeats it), the picture is read again with adaptive thresholding.
+        /// Sparse-text reading. Tesseract's thresholding fails on some photos (light padding around
+        /// a dark picture, a white number on a black plate), so the picture is read with its global,
+        /// adaptive and Sauvola thresholding in turn, and the reading with the most confident words
+        /// is kept.
         /// </summary>
         public Task<OcrResult> RecognizeAsync(Graphics.Imaging.SoftwareBitmap bitmap) => Task.Run(() =>
         {
-            var result = Recognize(bitmap.Path, "");
-            return result.Lines.Count > 0 ? result : Recognize(bitmap.Path, " -c thresholding_method=1");
+            (OcrResult Result, double Confidence) best = (new OcrResult([]), -1);
+            foreach (var method in new[] { 0, 1, 2 })
+            {
+                var reading = Recognize(bitmap.Path, method);
+                if (reading.Confidence > best.Confidence) best = reading;
+                if (best.Confidence >= 85) break;
+            }
+            return best.Result;
         });
 
-        static OcrResult Recognize(string path, string options)
+        static (OcrResult Result, double Confidence) Recognize(string path, int thresholding)
         {
-            if (!Run($"\"{path}\" stdout --psm 11{options} tsv", out var tsv)) throw new InvalidOperationException("tesseract failed");
+            if (!Run($"\"{path}\" stdout --psm 11 -c thresholding_method={thresholding} tsv", out var tsv)) throw new InvalidOperationException("tesseract failed");
             // tsv columns: level page block par line word left top width height conf text; words are level 5.
-            var lines = new List<OcrLine>();
-            foreach (var group in tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
-                         .Where(c => c.Length >= 12 && c[0] == "5" && c[11].Trim().Length > 0)
-                         .GroupBy(c => (c[2], c[3], c[4])))
-                lines.Add(new OcrLine(group.Select(c => new OcrWord(c[11].Trim(), new Foundation.Rect(
-                    N(c[6]), N(c[7]), N(c[8]), N(c[9])))).ToList()));
-            return new OcrResult(lines);
+            var words = tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
+                .Where(c => c.Length >= 12 && c[0] == "5" && c[11].Trim().Length > 0).ToList();
+            var lines = words.GroupBy(c => (c[2], c[3], c[4])).Select(group => new OcrLine(group.Select(c =>
+                new OcrWord(c[11].Trim(), new Foundation.Rect(N(c[6]), N(c[7]), N(c[8]), N(c[9])))).ToList())).ToList();
+            return (new OcrResult(lines), words.Count == 0 ? 0 : words.Average(c => N(c[10])));
         }
 
         static double N(string s) => double.Parse(s, CultureInfo.InvariantCulture);
