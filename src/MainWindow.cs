@@ -12,10 +12,10 @@ public sealed class MainWindow : LocalizedForm
     static readonly Settings Defaults = new("", Data.AxisKind, "", 12, 3, null, true, true, 3, null, 0, 0, true, 8, 8, true);
     readonly bool selfTest;
     readonly List<Passage> passages;
-    readonly LeftScrollListBox list = new() { Dock = DockStyle.Fill, IntegralHeight = false };
+    readonly LeftScrollListBox list = new() { Dock = DockStyle.Fill, IntegralHeight = false, FormattingEnabled = true };
     readonly PictureBox live = new() { Dock = DockStyle.Top, Height = 220, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Black };
     readonly PictureBox photo = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(12, 20, 28) };
-    readonly ComboBox frames = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220 };
+    readonly ComboBox frames = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, FormattingEnabled = true };
     readonly TextBox number = new() { Width = 90 };
     readonly Label status = new() { Dock = DockStyle.Bottom, Height = 48, Padding = new Padding(6, 4, 6, 4) };
     readonly Label details = new() { AutoSize = true, Margin = new Padding(3, 8, 3, 3) };

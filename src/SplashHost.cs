@@ -25,6 +25,9 @@ public sealed class SplashHost : IDisposable
 
     public SplashHost()
     {
+        // Mono's Windows Forms context posts every continuation to one control made by the first
+        // thread that uses it; made here, awaits in the main window come back to the main thread.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         thread = new Thread(() =>
         {
             screen = new SplashScreen(progress);
