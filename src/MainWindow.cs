@@ -56,7 +56,7 @@ public sealed class MainWindow : LocalizedForm
         Load += (_, _) => split.SplitterDistance = 380;
         list.Format += (_, e) => { if (e.ListItem is Passage p) e.Value = $"{(p.DetectedAt ?? p.Time).ToLocalTime():HH:mm:ss} • {L.T(p.Number)} • {L.T(p.Recognition)}"; };
         list.SelectedIndexChanged += (_, _) => ShowSelected();
-        frames.Format += (_, e) => e.Value = e.ListItem is SequenceFrame f ? L.T($"Image {f.Index}") : L.T("Photo du passage");
+        frames.Format += (_, e) => { if (e.ListItem is SequenceFrame f) e.Value = L.T($"Image {f.Index}"); };
         frames.SelectedIndexChanged += (_, _) => { if (Selected is { } p) Show(frames.SelectedItem is SequenceFrame f ? PassageSequence.PathOf(p.Id, f) : p.Photo); };
         validate.Click += (_, _) => ValidateSelected();
         reread.Click += async (_, _) => await Reread();
@@ -107,7 +107,7 @@ public sealed class MainWindow : LocalizedForm
         if (Selected is not { } p) { Show(null); number.Text = ""; return; }
         number.Text = Regex.IsMatch(p.Number, "^[0-9]{1,4}$") ? p.Number : "";
         details.Text = p.Recognition;
-        frames.Items.Add("");
+        frames.Items.Add("Photo du passage");
         try { if (PassageSequence.Load(p.Id) is { } manifest) foreach (var f in manifest.Frames) frames.Items.Add(f); }
         catch (Exception ex) { details.Text = ex.Message; }
         frames.SelectedIndex = 0;
