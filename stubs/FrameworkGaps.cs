@@ -86,9 +86,10 @@ namespace TrackPixel
     }
 
     /// <summary>
-    /// libOpenCvSharpExtern carries its own libjpeg and libpng; under Mono their symbols meet the
-    /// system copies that libgdiplus already loaded, and OpenCV's JPEG encoding then crashes.
-    /// Loading it after libgdiplus with RTLD_DEEPBIND keeps each library on its own copy.
+    /// libOpenCvSharpExtern carries its own libjpeg, libpng and FFmpeg; under Mono their symbols
+    /// meet the system copies that libgdiplus and VLC use, and whichever is found first crashes the
+    /// other. The system copies go into the global namespace first (libgdiplus, then FFmpeg), and
+    /// OpenCV is loaded with RTLD_DEEPBIND, which keeps it on its own copies.
     /// </summary>
     static class NativeLibraries
     {
@@ -101,6 +102,8 @@ namespace TrackPixel
             string path = Path.Combine(Path.GetDirectoryName(typeof(NativeLibraries).Assembly.Location)!, "libOpenCvSharpExtern.so");
             if (Type.GetType("Mono.Runtime") is null || Environment.OSVersion.Platform != PlatformID.Unix || !File.Exists(path)) return;
             new Bitmap(1, 1).Dispose();
+            foreach (var name in new[] { "libavutil.so.", "libswresample.so.", "libswscale.so.", "libavcodec.so.", "libavformat.so." })
+                for (int version = 62; version >= 55 && dlopen(name + version, 2 | 0x100) == IntPtr.Zero; version--) { } // RTLD_NOW | RTLD_GLOBAL
             dlopen(path, 2 | 8); // RTLD_NOW | RTLD_DEEPBIND
         }
     }
