@@ -22,6 +22,7 @@ public sealed class MainWindow : LocalizedForm
     readonly System.Windows.Forms.Timer frameTimer = new() { Interval = 200 }, learningTimer = new() { Interval = 15000 };
     readonly MotionGate gate = new();
     readonly AutomaticLearning learning = new();
+    readonly string engine = Recognition.EngineStatus();
     Settings settings;
     string password = "", licence = "", camera = "Caméra déconnectée";
     LibVLC? vlc; Media? media; MediaPlayer? player; internal VideoFrames? video;
@@ -88,7 +89,7 @@ public sealed class MainWindow : LocalizedForm
     void ShowStatus()
     {
         string state = video is null ? camera : gate.WaitingForCalm ? "Caméra connectée — en attente de calme" : video.Error ?? "Caméra connectée — détection active";
-        status.Text = state + " • " + licence + "\n" + Recognition.EngineStatus() + " • " + passages.Count + " passage(s)";
+        status.Text = state + " • " + licence + "\n" + engine + " • " + passages.Count + " passage(s)";
     }
 
     void RefreshList()
