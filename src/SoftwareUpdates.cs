@@ -41,7 +41,7 @@ public static class SoftwareUpdates
             using var target = File.Create(file);
             await body.CopyToAsync(target);
         }
-        if (new FileInfo(file).Length != release.Size || Hash(file) != release.Sha256.ToLowerInvariant())
+        if (!Matches(file, release))
         {
             File.Delete(file);
             throw new InvalidDataException("Programme d’installation altéré ou incomplet : supprimé.");
@@ -59,9 +59,15 @@ public static class SoftwareUpdates
         var pending = Data.Load<PendingInstaller?>(PendingFile, null);
         if (pending is null) return;
         Data.Save<PendingInstaller?>(PendingFile, null);
-        if (!File.Exists(pending.Path) || new FileInfo(pending.Path).Length != pending.Release.Size || Hash(pending.Path) != pending.Release.Sha256.ToLowerInvariant()) return;
+        if (!File.Exists(pending.Path) || !Matches(pending.Path, pending.Release)) return;
         Process.Start(new ProcessStartInfo(pending.Path) { UseShellExecute = true })?.Dispose();
     }
 
-    static string Hash(string file) { using var stream = File.OpenRead(file); using var sha = SHA256.Create(); return Convert.ToHexString(sha.ComputeHash(stream)).ToLowerInvariant(); }
+    /// <summary>The file has the announced size and SHA-256.</summary>
+    static bool Matches(string file, SoftwareRelease release)
+    {
+        if (new FileInfo(file).Length != release.Size) return false;
+        using var stream = File.OpenRead(file); using var sha = SHA256.Create();
+        return Convert.ToHexString(sha.ComputeHash(stream)).ToLowerInvariant() == release.Sha256.ToLowerInvariant();
+    }
 }
