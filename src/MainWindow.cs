@@ -88,7 +88,7 @@ public sealed class MainWindow : LocalizedForm
 
     void ShowStatus()
     {
-        string state = video is null ? camera : gate.WaitingForCalm ? "Caméra connectée — en attente de calme" : video.Error ?? "Caméra connectée — détection active";
+        string state = video is null || camera.Length > 0 ? camera : gate.WaitingForCalm ? "Caméra connectée — en attente de calme" : video.Error ?? "Caméra connectée — détection active";
         status.Text = state + " • " + licence + "\n" + engine + " • " + passages.Count + " passage(s)";
     }
 
@@ -149,7 +149,7 @@ public sealed class MainWindow : LocalizedForm
         if (LocalizedMessageBox.Show(this, "Supprimer ce passage et sa photo ?", "Supprimer le passage", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         try { PassageDeletion.Delete(passages, p.Id); PassageSequence.Discard(p.Id); }
         catch (IOException ex) { LocalizedMessageBox.Show(this, ex.Message, "Suppression impossible"); }
-        RefreshList();
+        RefreshList(); ShowSelected();
     }
 
     /// <summary>Replaces a passage that may have been validated or deleted meanwhile, then saves.</summary>
@@ -226,7 +226,7 @@ public sealed class MainWindow : LocalizedForm
     /// <summary>Starts watching a frame source: motion gate reset, background training stopped.</summary>
     internal void Attach(VideoFrames frames)
     {
-        video = frames; previous = null; lastFrame = -1; gate.Reset();
+        video = frames; previous = null; lastFrame = -1; gate.Reset(); camera = "";
         learning.InterruptTraining();
         frameTimer.Start(); ShowStatus();
     }

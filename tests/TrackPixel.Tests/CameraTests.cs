@@ -78,6 +78,25 @@ public class CameraTests
         Assert.Equal("À vérifier", Data.Load("passages.json", new List<Passage>()).Single(p => p.Id == disagreeing).Number);
     }
 
+    [Fact]
+    public async Task APhotoThatCannotBeWrittenIsToldInTheStatusLineWhileConnected()
+    {
+        using var data = new TemporaryData();
+        Data.Save("camera.json", Capture with { KeepSequence = false });
+        using var window = new MainWindow(["--localization-test"], null);
+        Directory.Delete(Data.Photos, true); File.WriteAllText(Data.Photos, "");
+        using var video = new VideoFrames();
+        window.Attach(video);
+        using var empty = new Bitmap(640, 360); using (var g = Graphics.FromImage(empty)) g.Clear(Color.DarkSlateGray);
+        using var plate = TemporaryData.Plate("242", 640, 360);
+        Assert.Null(await window.Observe(Frame(1, empty)));
+        Assert.Null(await window.Observe(Frame(2, empty)));
+        Assert.Null(await window.Observe(Frame(3, plate)));
+        var status = window.Controls.OfType<Label>().Single().Text;
+        Assert.Contains(Data.Photos, status);
+        Assert.DoesNotContain("Caméra connectée", status);
+    }
+
     /// <summary>Needs the camera stand-in streaming on loopback: stubs/camera.sh http.</summary>
     [Fact]
     public async Task ConnectedStandInCameraDeliversFramesThatCaptureThePassingNumber()
