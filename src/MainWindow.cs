@@ -252,9 +252,10 @@ public sealed class MainWindow : LocalizedForm
         {
             lastFrame = frame.Index;
             var zone = settings.MotionZone ?? new Zone();
-            var (gray, percent) = await Task.Run(() => { var g = Motion.Gray(frame.Jpeg, zone); return (g, previous is null ? 0 : Motion.Changed(previous, g)); });
+            // The frame is decoded once, for both the motion measure and the live picture.
+            var (picture, gray, percent) = await Task.Run(() => { var p = Picture(frame.Jpeg)!; var g = Motion.Gray(p, zone); return (p, g, previous is null ? 0 : Motion.Changed(previous, g)); });
             previous = gray;
-            Replace(live, Picture(frame.Jpeg));
+            Replace(live, picture);
             bool capture = gate.Observe(percent, frame.Time, settings.Threshold, settings.MinimumSeconds, settings.OnePerMotion, settings.QuietSeconds);
             ShowStatus();
             return capture ? await Record(frame) : null;
@@ -314,10 +315,8 @@ static class Motion
 {
     const int Width = 160, Height = 90, Difference = 25;
 
-    public static byte[] Gray(byte[] jpeg, Zone zone)
+    public static byte[] Gray(Image source, Zone zone)
     {
-        using var stream = new MemoryStream(jpeg);
-        using var source = new Bitmap(stream);
         using var small = new Bitmap(Width, Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         using (var g = Graphics.FromImage(small)) g.DrawImage(source, new Rectangle(0, 0, Width, Height), zone.Pixels(source.Width, source.Height), GraphicsUnit.Pixel);
         var data = small.LockBits(new Rectangle(0, 0, Width, Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, small.PixelFormat);
