@@ -97,28 +97,34 @@ namespace TrackPixel
             // La clé est l’empreinte du PNG sauvegardé. Deux séances ne peuvent donc partager
             // la même image modifiable qu’à condition que la cible numérique soit identique.
             string id = Contract.Hash(bytes);
-            var samples = Samples();
-            // The same saved image with a different number is a conflict that only an explicit
-            // replace may resolve.
-            if (samples.Any(x => x.Id == id && x.Number != number))
+            // The whole read, change and save of the sample list holds the gate, so two adds, or an
+            // add and a removal, cannot each save a list without the other's change.
+            RaceSample sample;
+            lock (gate)
             {
-                if (!replace) throw new InvalidOperationException("Ce recadrage existe avec un autre numéro. Corrigez ou retirez l’exemple précédent.");
-                Remove(id);
-                samples = Samples();
+                var samples = Samples();
+                // The same saved image with a different number is a conflict that only an explicit
+                // replace may resolve.
+                if (samples.Any(x => x.Id == id && x.Number != number))
+                {
+                    if (!replace) throw new InvalidOperationException("Ce recadrage existe avec un autre numéro. Corrigez ou retirez l’exemple précédent.");
+                    Remove(id);
+                    samples = Samples();
+                }
+
+                // Cet exemple est sélectionné explicitement ; il ne doit donc plus rester exclu.
+                var excluded = Data.Load("ia-exclus.json", new HashSet<string>());
+                if (excluded.Remove(id)) Data.Save("ia-exclus.json", excluded);
+
+                string file = Path.Combine(Folder, id + ".png");
+                File.WriteAllBytes(file, bytes);
+                sample = new RaceSample(id, file, number, discipline, session.Trim(), DateTimeOffset.Now, share);
+                // A re-add of the same image under the same number overwrites the earlier entry, so
+                // ids stay unique.
+                samples.RemoveAll(x => x.Id == id);
+                samples.Add(sample);
+                SaveSamples(samples);
             }
-
-            // Cet exemple est sélectionné explicitement ; il ne doit donc plus rester exclu.
-            var excluded = Data.Load("ia-exclus.json", new HashSet<string>());
-            if (excluded.Remove(id)) Data.Save("ia-exclus.json", excluded);
-
-            string file = Path.Combine(Folder, id + ".png");
-            File.WriteAllBytes(file, bytes);
-            var sample = new RaceSample(id, file, number, discipline, session.Trim(), DateTimeOffset.Now, share);
-            // A re-add of the same image under the same number overwrites the earlier entry, so
-            // ids stay unique.
-            samples.RemoveAll(x => x.Id == id);
-            samples.Add(sample);
-            SaveSamples(samples);
             ImmediateLearning.Remember(sample, original, zone);
             return sample;
         }

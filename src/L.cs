@@ -35,6 +35,7 @@ public static class L
     static readonly Regex fragmentPattern = new(string.Join("|", fragments.Keys.OrderByDescending(x => x.Length)
         .Select(x => @"(?<!\p{L})" + Regex.Escape(x) + @"(?!\p{L})")), RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
     static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> cache = new();
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Control, object> attached = new();
     static Dictionary<string, string> Load() { using var stream = typeof(L).Assembly.GetManifestResourceStream("TrackPixel.tr.json")!; return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!; }
 
     public static void Initialize(string[] args) {
@@ -83,9 +84,12 @@ public static class L
             localizedComboBox.BackColor = Color.White;
         }
         if (Language != "tr") { foreach (Control child in c.Controls) Attach(child); return; }
+        // A control that is removed and added again keeps the handlers it already has.
+        if (attached.TryGetValue(c, out _)) return;
+        attached.Add(c, c);
         // Editable text boxes keep what the user typed; only placeholders and read-only multi-line
         // output are translated.
-        if (c is TextBox tb) { tb.PlaceholderText = T(tb.PlaceholderText); if (tb.ReadOnly && tb.Multiline) { tb.Text = T(tb.Text); tb.TextChanged += (_, _) => { var t = T(tb.Text); if (t != tb.Text) tb.Text = t; }; } }
+        if (c is TextBoxBase tb) { if (tb is TextBox box) box.PlaceholderText = T(box.PlaceholderText); if (tb.ReadOnly && tb.Multiline) { tb.Text = T(tb.Text); tb.TextChanged += (_, _) => { var t = T(tb.Text); if (t != tb.Text) tb.Text = t; }; } }
         else if (c is not ComboBox and not ListBox and not NumericUpDown) { c.Text = T(c.Text); c.TextChanged += (_, _) => { var t = T(c.Text); if (t != c.Text) c.Text = t; }; }
         if (c is ComboBox combo) {
             combo.FormattingEnabled = true;

@@ -22,9 +22,9 @@ public static class LocalizedMessageBox
         {
             var button = new Button { AutoSize = true, Text = result == DialogResult.Yes ? "Evet" : result == DialogResult.No ? "Hayır" : result == DialogResult.Cancel ? "İptal" : "Tamam", DialogResult = result };
             panel.Controls.Add(button);
-            // Cancel takes precedence over No, since it is added first, stays the Escape button,
-            // and is not overwritten because No comes later.
-            if (result == DialogResult.Cancel || result == DialogResult.No) form.CancelButton = button;
+            // Cancel takes precedence over No: it is added first, stays the Escape button, and No
+            // only takes that place when there is no Cancel.
+            if (result == DialogResult.Cancel || result == DialogResult.No && form.CancelButton is null) form.CancelButton = button;
         }
         return form.ShowDialog(owner);
     }

@@ -39,4 +39,36 @@ public class TurkishTests
         }
         finally { L.Initialize(["--language=fr"]); }
     }
+
+    [Fact]
+    public void TypedTextStaysAndEscapeCancelsInTurkish()
+    {
+        L.Initialize(["--language=tr"]);
+        try
+        {
+            using var form = new LocalizedForm();
+            var notes = new RichTextBox();
+            form.Controls.Add(notes);
+            form.Show();
+            notes.Text = "Annuler";
+            Assert.Equal("Annuler", notes.Text);
+            Assert.Equal(DialogResult.Cancel, Escape(MessageBoxButtons.YesNoCancel));
+            Assert.Equal(DialogResult.No, Escape(MessageBoxButtons.YesNo));
+        }
+        finally { L.Initialize(["--language=fr"]); }
+    }
+
+    /// <summary>Shows a box and presses Escape in it, as the key reaches a form.</summary>
+    static DialogResult Escape(MessageBoxButtons buttons)
+    {
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal) is not { } box) return;
+            timer.Stop();
+            typeof(Form).GetMethod("ProcessDialogKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(box, [Keys.Escape]);
+        };
+        timer.Start();
+        return LocalizedMessageBox.Show("Enregistrer ?", buttons: buttons);
+    }
 }
