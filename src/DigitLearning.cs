@@ -215,16 +215,16 @@ namespace TrackPixel
 
             // Séparation automatique noir/clair, sans supposer une encre fixe noire ou blanche.
             double total = histogram.Select((v, i) => (double)v * i).Sum(), sum = 0, best = -1;
-            int elapsed = 0, threshold = 128;
+            int left = 0, threshold = 128;
             // This picks the split that maximises between-class variance over the histogram
             // (Otsu's method). Each candidate i puts values ≤ i on the left.
             for (int i = 0; i < 255; i++)
             {
-                elapsed += histogram[i]; sum += (double)i * histogram[i];
-                int right = gray.Length - elapsed;
-                if (elapsed == 0 || right == 0) continue;
-                double mean = sum / elapsed - (total - sum) / right;
-                double score = (double)elapsed * right * mean * mean;
+                left += histogram[i]; sum += (double)i * histogram[i];
+                int right = gray.Length - left;
+                if (left == 0 || right == 0) continue;
+                double mean = sum / left - (total - sum) / right;
+                double score = (double)left * right * mean * mean;
                 if (score > best) { best = score; threshold = i; }
             }
             // A score that never rises above zero means a single grey level, with nothing to
@@ -393,10 +393,10 @@ namespace TrackPixel
                 if (epoch % 10 == 0) progress.Report($"Apprentissage des chiffres : {epoch + 1}/100 cycles");
             }
 
-            var empty = new ModelReport(train.Count, holdout.Count, ignored, 0, 0,
+            var report = new ModelReport(train.Count, holdout.Count, ignored, 0, 0,
                 train.Select(x => x.Session.Trim().ToUpperInvariant()).Distinct().ToArray(), testGroups.ToArray(),
                 train.Select(x => x.Id).ToArray(), holdout.Select(x => x.Id).ToArray());
-            var candidate = new RaceModel(1, Guid.NewGuid().ToString(), DateTimeOffset.UtcNow, weights, empty, "TP-HOG-SOFTMAX-1");
+            var candidate = new RaceModel(1, Guid.NewGuid().ToString(), DateTimeOffset.UtcNow, weights, report, "TP-HOG-SOFTMAX-1");
             int oldCorrect = 0, newCorrect = 0, done = 0;
             foreach (var sample in holdout)
             {
@@ -409,7 +409,7 @@ namespace TrackPixel
                 if (newText == sample.Number) newCorrect++;
             }
             // Compare les prédictions effectives du modèle actif et du challenger, pas des bases figées identiques.
-            candidate = candidate with { Report = empty with { BaselineAccuracy = (double)oldCorrect / holdout.Count, CandidateAccuracy = (double)newCorrect / holdout.Count } };
+            candidate = candidate with { Report = report with { BaselineAccuracy = (double)oldCorrect / holdout.Count, CandidateAccuracy = (double)newCorrect / holdout.Count } };
             Contract.CheckModel(candidate);
             // The candidate is only saved here; it takes effect only through Activate.
             File.WriteAllText(Path.Combine(Models, "candidat.json"), JsonSerializer.Serialize(candidate, Contract.Json));

@@ -23,8 +23,8 @@ public static class MovingReference
         if (references.Length == 0) return null;
         using var fullScene = Cv2.ImRead(path, ImreadModes.Grayscale);
         if (fullScene.Empty()) return null;
-        var screen = zone.Pixels(fullScene.Width, fullScene.Height);
-        using var scene = new Mat(fullScene, new Rect(screen.X, screen.Y, screen.Width, screen.Height));
+        var area = zone.Pixels(fullScene.Width, fullScene.Height);
+        using var scene = new Mat(fullScene, new Rect(area.X, area.Y, area.Width, area.Height));
         using var analysis = new Mat();
         // Caps the longer side at 1920 px, e.g. a 3840x2160 zone is halved; smaller zones are
         // never enlarged.

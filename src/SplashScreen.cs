@@ -57,8 +57,8 @@ public sealed class SplashScreen : LocalizedForm
         float width = (float)(760 * displayed / 100); if (width > 0) using (var fill = new System.Drawing.Drawing2D.LinearGradientBrush(new RectangleF(50, 394, Math.Max(1, width), 6), Color.FromArgb(170, 135, 68), Color.FromArgb(252, 230, 155), 0f)) g.FillRectangle(fill, 50, 394, width, 6);
         // The sheen moves at 85 units per second and wraps every 724 units, so its 36-wide band
         // ends at 810, the right edge of the track.
-        float pulse = (float)(elapsed.Elapsed.TotalSeconds * 85 % 724);
-        using var sheen = new SolidBrush(Color.FromArgb(70, 228, 201, 136)); g.FillRectangle(sheen, 50 + pulse, 394, 36, 6);
+        float sheenOffset = (float)(elapsed.Elapsed.TotalSeconds * 85 % 724);
+        using var sheen = new SolidBrush(Color.FromArgb(70, 228, 201, 136)); g.FillRectangle(sheen, 50 + sheenOffset, 394, 36, 6);
         g.DrawString(L.T("DÉMARRAGE EN COURS"), small, grey, 50, 416);
         g.DrawString(L.T("Initialisation des composants locaux"), small, grey, 634, 416);
     }
