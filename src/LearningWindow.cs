@@ -25,26 +25,26 @@ public sealed class LearningWindow : LocalizedForm
         summary.Dock=DockStyle.Top;summary.Height=100;log=new TextBox{Dock=DockStyle.Fill,Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,BackColor=Color.FromArgb(20,32,42),ForeColor=Color.White};
         var tabs=new TabControl{Dock=DockStyle.Fill};Controls.Add(tabs);
         var data=Page("Mes corrections");tabs.TabPages.Add(data);
-        var bar=Bar();bar.Controls.Add(B("Ajouter le passage sélectionné",(_,_)=>AddSelected()));bar.Controls.Add(B("Importer une photo",(_,_)=>ImportPhoto()));bar.Controls.Add(B("Exporter les recadrages",(_,_)=>Export()));bar.Controls.Add(B("Supprimer l’exemple",(_,_)=>RemoveSelected()));
+        var bar=Bar();bar.Controls.Add(Command("Ajouter le passage sélectionné",(_,_)=>AddSelected()));bar.Controls.Add(Command("Importer une photo",(_,_)=>ImportPhoto()));bar.Controls.Add(Command("Exporter les recadrages",(_,_)=>Export()));bar.Controls.Add(Command("Supprimer l’exemple",(_,_)=>RemoveSelected()));
         data.Controls.Add(table);data.Controls.Add(summary);data.Controls.Add(bar);
         // The preview opens the sample's image file directly. Both the form and the image are
         // disposed when the dialog closes, which releases the file.
         table.CellDoubleClick+=(_,_)=>{var sample=table.CurrentRow?.Tag as Learning.RaceSample;if(sample!=null){using var viewer=new LocalizedForm();viewer.Text=sample.Number+" — "+sample.Session;viewer.Size=new(800,600);viewer.StartPosition=FormStartPosition.CenterParent;using var image=Image.FromFile(sample.ImageFile);viewer.Controls.Add(new PictureBox{Dock=DockStyle.Fill,SizeMode=PictureBoxSizeMode.Zoom,Image=image});viewer.ShowDialog(this);}};
         var models=Page("Réglages avancés");tabs.TabPages.Add(models);models.Controls.Add(log);
-        var mb=Bar();mb.Height=112;mb.Controls.Add(B("Créer et tester une nouvelle IA",async(_,_)=>await Run(async()=>{
+        var mb=Bar();mb.Height=112;mb.Controls.Add(Command("Créer et tester une nouvelle IA",async(_,_)=>await Run(async()=>{
             if(!canTrain())throw new InvalidOperationException("Déconnectez la caméra avant l’entraînement pour préserver les captures.");
             // Training runs off the UI thread. Progress text is marshalled back with BeginInvoke
             // because the log box may only be touched on the UI thread.
             candidate=await Task.Run(()=>DigitLearning.Train(new Progress<string>(s=>BeginInvoke(()=>log.Text=s)),cancel.Token));
             ShowReport();
-        })));mb.Controls.Add(B("Utiliser la nouvelle IA validée",(_,_)=>{try{if(!canTrain()||working)throw new InvalidOperationException("Déconnectez la caméra et attendez la fin de l’opération.");if(candidate==null)throw new InvalidOperationException("Aucun nouveau modèle IA évalué. Créez et testez une nouvelle IA d’abord.");DigitLearning.Activate(candidate);RefreshSummary();log.AppendText("\r\nModèle activé.");}catch(Exception ex){LocalizedMessageBox.Show(ex.Message,"TrackPixel V2");}}));mb.Controls.Add(B("Revenir à l’IA précédente",(_,_)=>{if(!canTrain()||working){LocalizedMessageBox.Show("Déconnectez la caméra et attendez la fin de l’opération.","TrackPixel V2");return;}DigitLearning.Rollback();RefreshSummary();log.Text="Retour au modèle précédent (ou OCR Windows si aucun modèle précédent).";}));mb.Controls.Add(B("Exporter le nouveau modèle IA",(_,_)=>{if(candidate==null)return;using var d=new SaveFileDialog{Filter=TrackPixel.L.T("Modèle TrackPixel (*.json)|*.json"),FileName="TrackPixel-modele-"+candidate.Id+".json"};if(d.ShowDialog(this)==DialogResult.OK)File.WriteAllText(d.FileName,System.Text.Json.JsonSerializer.Serialize(candidate,Learning.Contract.Json));}));
+        })));mb.Controls.Add(Command("Utiliser la nouvelle IA validée",(_,_)=>{try{if(!canTrain()||working)throw new InvalidOperationException("Déconnectez la caméra et attendez la fin de l’opération.");if(candidate==null)throw new InvalidOperationException("Aucun nouveau modèle IA évalué. Créez et testez une nouvelle IA d’abord.");DigitLearning.Activate(candidate);RefreshSummary();log.AppendText("\r\nModèle activé.");}catch(Exception ex){LocalizedMessageBox.Show(ex.Message,"TrackPixel V2");}}));mb.Controls.Add(Command("Revenir à l’IA précédente",(_,_)=>{if(!canTrain()||working){LocalizedMessageBox.Show("Déconnectez la caméra et attendez la fin de l’opération.","TrackPixel V2");return;}DigitLearning.Rollback();RefreshSummary();log.Text="Retour au modèle précédent (ou OCR Windows si aucun modèle précédent).";}));mb.Controls.Add(Command("Exporter le nouveau modèle IA",(_,_)=>{if(candidate==null)return;using var d=new SaveFileDialog{Filter=L.T("Modèle TrackPixel (*.json)|*.json"),FileName="TrackPixel-modele-"+candidate.Id+".json"};if(d.ShowDialog(this)==DialogResult.OK)File.WriteAllText(d.FileName,System.Text.Json.JsonSerializer.Serialize(candidate,Learning.Contract.Json));}));
         models.Controls.Add(mb);
         log.Text="Apprentissage supervisé des chiffres 0–9 sur recadrages de course.\r\n\r\nMinimum : 30 images validées, provenant d’au moins deux séances ; 20 pour apprendre et 10 d’une autre séance pour tester. Chaque chiffre doit apparaître au moins 3 fois dans les images segmentables d’entraînement.\r\n\r\nL’activation exige au moins 90 % de numéros exacts sur le test et un gain d’au moins 2 points par rapport au modèle précédent. Ce résultat ne garantit pas la fiabilité en course. Les numéros proposés restent à confirmer.\r\n\r\nLes caractères collés ou mal segmentés sont exclus de l’entraînement. Le modèle complète la localisation des textes par l’OCR Windows ; ce n’est pas encore un détecteur de véhicules.";
         var sharing=Page("Connexion et partage");tabs.TabPages.Add(sharing);
         var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(14)};
-        panel.Controls.Add(L("Serveur d’apprentissage commun — recadrages uniquement"));panel.Controls.Add(endpoint);panel.Controls.Add(L("Clé d’accès de cette installation (fournie par Peldevik)"));panel.Controls.Add(key);panel.Controls.Add(share);
-        panel.Controls.Add(L("Aucune photo complète, aucun identifiant caméra et aucun mot de passe caméra ne sont envoyés.\nLes contributions validées alimentent l’entraînement automatique de l’installation administrateur Peldevik.\nEnvoi automatique sous une minute, avec reprise après une coupure Internet.\nLes modèles communs signés et évalués sont récupérés et activés caméra déconnectée."));
-        panel.Controls.Add(B("Enregistrer la connexion",async(_,_)=>await Run(async()=>{
+        panel.Controls.Add(Caption("Serveur d’apprentissage commun — recadrages uniquement"));panel.Controls.Add(endpoint);panel.Controls.Add(Caption("Clé d’accès de cette installation (fournie par Peldevik)"));panel.Controls.Add(key);panel.Controls.Add(share);
+        panel.Controls.Add(Caption("Aucune photo complète, aucun identifiant caméra et aucun mot de passe caméra ne sont envoyés.\nLes contributions validées alimentent l’entraînement automatique de l’installation administrateur Peldevik.\nEnvoi automatique sous une minute, avec reprise après une coupure Internet.\nLes modèles communs signés et évalués sont récupérés et activés caméra déconnectée."));
+        panel.Controls.Add(Command("Enregistrer la connexion",async(_,_)=>await Run(async()=>{
             // The server's public key fingerprint is shown before anything is saved. Configure
             // runs only after the user confirms the fingerprint, so declining leaves the previous
             // configuration unchanged.
@@ -52,14 +52,14 @@ public sealed class LearningWindow : LocalizedForm
             if(LocalizedMessageBox.Show($"Serveur : {endpoint.Text}\nEmpreinte de signature :\n{fp}\n\nFaire confiance à ce serveur Peldevik ?","Connexion au serveur",MessageBoxButtons.YesNo)==DialogResult.Yes)
             { CommunityClient.Configure(endpoint.Text,key.Text,info.PublicKeyPem,share.Checked);log.Text="Connexion enregistrée ; partage "+(share.Checked?"autorisé":"désactivé");tabs.SelectedTab=data;RefreshSummary();}
         })));
-        panel.Controls.Add(B("Partager les exemples autorisés",async(_,_)=>await Run(async()=>{
+        panel.Controls.Add(Command("Partager les exemples autorisés",async(_,_)=>await Run(async()=>{
             // Uploading needs the consent box to be ticked in the form, whatever the saved
             // configuration says.
             if(!share.Checked)throw new InvalidOperationException("Activez et enregistrez votre accord de partage.");int n=await CommunityClient.Upload(cancel.Token);log.Text=n+" recadrage(s) transmis, en attente de modération centrale.";tabs.SelectedTab=models;
         })));
-        panel.Controls.Add(B("Rechercher un modèle commun",async(_,_)=>await Run(async()=>{candidate=await CommunityClient.Download(cancel.Token);ShowReport();tabs.SelectedTab=models;})));
-        panel.Controls.Add(L("Administration Peldevik — nécessite une clé administrateur :"));
-        panel.Controls.Add(B("Contrôler les contributions",async(_,_)=>await Run(async()=>{
+        panel.Controls.Add(Command("Rechercher un modèle commun",async(_,_)=>await Run(async()=>{candidate=await CommunityClient.Download(cancel.Token);ShowReport();tabs.SelectedTab=models;})));
+        panel.Controls.Add(Caption("Administration Peldevik — nécessite une clé administrateur :"));
+        panel.Controls.Add(Command("Contrôler les contributions",async(_,_)=>await Run(async()=>{
             var pending=await CommunityClient.Pending(cancel.Token);
             // Each contribution image is downloaded and shown one at a time. The stream and image
             // are disposed at the end of each iteration, so only one picture is held in memory.
@@ -73,8 +73,8 @@ public sealed class LearningWindow : LocalizedForm
                 var choice=review.ShowDialog(this);if(choice!=DialogResult.Yes&&choice!=DialogResult.No)break;await CommunityClient.Review(item.Id,choice==DialogResult.Yes,cancel.Token);
             }log.Text=pending.Count==0?"Aucune contribution en attente.":"Contrôle terminé.";tabs.SelectedTab=models;
         })));
-        panel.Controls.Add(B("Importer les contributions approuvées",async(_,_)=>await Run(async()=>{int n=await CommunityClient.ImportApproved(cancel.Token,false);RefreshSummary();log.Text=n+" contributions approuvées importées pour l’entraînement.";tabs.SelectedTab=models;})));
-        panel.Controls.Add(B("Publier le nouveau modèle IA",async(_,_)=>await Run(async()=>{
+        panel.Controls.Add(Command("Importer les contributions approuvées",async(_,_)=>await Run(async()=>{int n=await CommunityClient.ImportApproved(cancel.Token,false);RefreshSummary();log.Text=n+" contributions approuvées importées pour l’entraînement.";tabs.SelectedTab=models;})));
+        panel.Controls.Add(Command("Publier le nouveau modèle IA",async(_,_)=>await Run(async()=>{
             if(candidate==null)throw new InvalidOperationException("Entraînez et évaluez un nouveau modèle IA d’abord.");await CommunityClient.Publish(candidate,cancel.Token);log.Text="Modèle signé et publié pour les installations autorisées.";tabs.SelectedTab=models;
         })));
         sharing.Controls.Add(panel);
@@ -107,8 +107,8 @@ public sealed class LearningWindow : LocalizedForm
     }
     TabPage Page(string title)=>new(title){BackColor=BackColor,ForeColor=ForeColor,Padding=new(14)};
     FlowLayoutPanel Bar()=>new() { Dock=DockStyle.Top,Height=52 };
-    Label L(string text)=>new() { Text=text,AutoSize=true,MaximumSize=new(930,0),Margin=new(0,14,0,8) };
-    Button B(string text,EventHandler handler)
+    Label Caption(string text)=>new() { Text=text,AutoSize=true,MaximumSize=new(930,0),Margin=new(0,14,0,8) };
+    Button Command(string text,EventHandler handler)
     {var button=new Button{Text=text,AutoSize=true,BackColor=Color.FromArgb(28,60,72),ForeColor=Color.White,Padding=new(8),Margin=new(4)};button.Click+=handler;return button;}
     /// <summary>
     /// Wraps each async button action: it sets the busy flag and wait cursor, and shows any
@@ -175,7 +175,7 @@ public sealed class LearningWindow : LocalizedForm
     {
         // An imported photo has no known number or zone, so it starts with an empty number and the
         // full-image zone.
-        using var d=new OpenFileDialog{Filter=TrackPixel.L.T("Photos (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg")};if(d.ShowDialog(this)==DialogResult.OK)Add(d.FileName,"",new(0,0,1,1));
+        using var d=new OpenFileDialog{Filter=L.T("Photos (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg")};if(d.ShowDialog(this)==DialogResult.OK)Add(d.FileName,"",new(0,0,1,1));
     }
     void Add(string path,string number,Zone zone)
     {
@@ -186,7 +186,7 @@ public sealed class LearningWindow : LocalizedForm
     }
     void Export()
     {
-        using var d=new SaveFileDialog{Filter=TrackPixel.L.T("Recadrages IA (*.zip)|*.zip"),FileName="TrackPixel-recadrages-valides.zip"};if(d.ShowDialog(this)!=DialogResult.OK)return;
+        using var d=new SaveFileDialog{Filter=L.T("Recadrages IA (*.zip)|*.zip"),FileName="TrackPixel-recadrages-valides.zip"};if(d.ShowDialog(this)!=DialogResult.OK)return;
         CommunityClient.ExportDataset(d.FileName,DigitLearning.Samples());
     }
 }

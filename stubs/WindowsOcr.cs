@@ -91,11 +91,11 @@ namespace Windows.Media.Ocr
             var words = tsv.Split('\n').Skip(1).Select(l => l.TrimEnd('\r').Split('\t'))
                 .Where(c => c.Length >= 12 && c[0] == "5" && c[11].Trim().Length > 0).ToList();
             var lines = words.GroupBy(c => (c[2], c[3], c[4])).Select(group => new OcrLine(group.Select(c =>
-                new OcrWord(c[11].Trim(), new Foundation.Rect(N(c[6]), N(c[7]), N(c[8]), N(c[9])))).ToList())).ToList();
-            return (new OcrResult(lines), words.Count == 0 ? 0 : words.Average(c => N(c[10])));
+                new OcrWord(c[11].Trim(), new Foundation.Rect(Number(c[6]), Number(c[7]), Number(c[8]), Number(c[9])))).ToList())).ToList();
+            return (new OcrResult(lines), words.Count == 0 ? 0 : words.Average(c => Number(c[10])));
         }
 
-        static double N(string s) => double.Parse(s, CultureInfo.InvariantCulture);
+        static double Number(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
         static bool Run(string arguments, out string output)
         {
