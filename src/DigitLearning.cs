@@ -277,7 +277,7 @@ namespace TrackPixel
                 }
                 // This gives 208 features; the model weights carry one more slot at the end for
                 // the bias.
-                float[] vector=new float[9*16+64]; // gradient orienté sur 16 cellules + densité sur une grille 8×8
+                float[] vector=new float[Contract.Features]; // gradient orienté sur 16 cellules + densité sur une grille 8×8
                 for (int y=1;y<31;y++) for (int x=1;x<31;x++)
                 {
                     double gx=normalized[y*32+x+1]-normalized[y*32+x-1], gy=normalized[(y+1)*32+x]-normalized[(y-1)*32+x];
@@ -361,7 +361,7 @@ namespace TrackPixel
             var counts = Enumerable.Range(0,10).Select(n=>digits.Count(x=>x.y==n)).ToArray();
             if (counts.Any(x=>x<3)) throw new InvalidOperationException("Il faut au moins 3 chiffres segmentables de chaque classe 0–9 dans l’entraînement. Manquants : "+string.Join(", ",Enumerable.Range(0,10).Where(n=>counts[n]<3))+". Recadrez les numéros serrés, sans chiffres collés.");
 
-            var weights = Enumerable.Range(0, 10).Select(_ => new float[209]).ToArray();
+            var weights = Enumerable.Range(0, 10).Select(_ => new float[Contract.Features + 1]).ToArray();
             // A fixed seed makes the shuffle order, and so the training, repeatable for the same
             // data.
             var random = new Random(42);
@@ -385,7 +385,7 @@ namespace TrackPixel
                         float gradient=(float)(exp[d]/sum-(d==sample.y?1:0))*classWeight;
                         // Weight decay applies to the feature weights only; the bias below is not
                         // decayed.
-                        for(int i=0;i<208;i++) weights[d][i]-=learning*(gradient*sample.x[i]+.0005f*weights[d][i]);
+                        for(int i=0;i<Contract.Features;i++) weights[d][i]-=learning*(gradient*sample.x[i]+.0005f*weights[d][i]);
                         weights[d][^1]-=learning*gradient;
                     }
                 }

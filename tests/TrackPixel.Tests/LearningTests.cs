@@ -108,7 +108,7 @@ public class LearningTests
     public void ActivateKeepsThePreviousModelForRollback()
     {
         using var data = new TemporaryData();
-        RaceModel Model() => new(1, Guid.NewGuid().ToString(), DateTimeOffset.UtcNow, Enumerable.Range(0, 10).Select(_ => new float[209]).ToArray(),
+        RaceModel Model() => new(1, Guid.NewGuid().ToString(), DateTimeOffset.UtcNow, Enumerable.Range(0, 10).Select(_ => new float[Contract.Features + 1]).ToArray(),
             new ModelReport(20, 10, 0, .5, .95, ["A"], ["B"], Enumerable.Range(0, 20).Select(i => Contract.HashText("t" + i)).ToArray(), Enumerable.Range(0, 10).Select(i => Contract.HashText("h" + i)).ToArray()));
         RaceModel first = Model(), second = Model();
         DigitLearning.Activate(first);
